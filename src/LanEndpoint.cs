@@ -1,8 +1,6 @@
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
-using Solmerex.Player.Maintenance;
-using Solmerex.Player.Outage;
 
 namespace Solmerex.Player;
 
