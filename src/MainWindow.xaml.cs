@@ -67,7 +67,7 @@ public partial class MainWindow : Window
     private long _yieldStartedTick;
     private DispatcherTimer? _yieldTimer;
 
-    private const string VirtualHost = "player.brixsignage.com";
+    private const string VirtualHost = NavGuard.VirtualHost;
 
     public MainWindow()
     {
