@@ -162,7 +162,7 @@ public partial class MainWindow : Window
         {
             // If there was recent input, deactivation is treated as an operator at work and the
             // player yields. Otherwise focus is taken straight back.
-            if (FocusYieldPolicy.OnDeactivated(NativeInput.LastInputAge()) == FocusYieldPolicy.Decision.Reclaim)
+            if (FocusYieldPolicy.OnDeactivated(NativeInput.LastInputAge()) == FocusYieldPolicy.Action.Reassert)
             {
                 ReassertFullscreen(false);
                 return;
@@ -189,7 +189,7 @@ public partial class MainWindow : Window
             _yieldTimer.Tick += (_, _) =>
             {
                 TimeSpan elapsed = TimeSpan.FromMilliseconds(Environment.TickCount64 - _yieldStartedTick);
-                if (FocusYieldPolicy.WhileYielding(NativeInput.LastInputAge(), elapsed) == FocusYieldPolicy.Decision.Reclaim)
+                if (FocusYieldPolicy.WhileYielding(NativeInput.LastInputAge(), elapsed) == FocusYieldPolicy.Action.Reassert)
                 {
                     EndYield();
                     ReassertFullscreen(false);

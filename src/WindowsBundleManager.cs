@@ -146,6 +146,18 @@ public sealed class WindowsBundleManager
         }
     }
 
+    /// <summary>The page's installBundle: the bundle travels as base64 with its SHA-256, which is
+    /// checked again here, so a bundle corrupted on the way is never promoted.</summary>
+    public bool InstallBundle(string base64, string sha256Hex, string version)
+    {
+        byte[] playerJs;
+        try { playerJs = Convert.FromBase64String(base64); }
+        catch { return false; }
+        var actual = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(playerJs));
+        if (!string.Equals(actual, (sha256Hex ?? "").Trim(), StringComparison.OrdinalIgnoreCase)) return false;
+        return InstallBundle(playerJs, version);
+    }
+
     private void SweepStagingDirs()
     {
         try

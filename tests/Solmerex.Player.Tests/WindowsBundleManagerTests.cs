@@ -38,6 +38,19 @@ public class WindowsBundleManagerTests
     }
 
     [Fact]
+    public void ABundleFromThePageIsInstalledOnlyWhenItsHashMatches()
+    {
+        var manager = Launch();
+        var js = Encoding.UTF8.GetBytes("ota");
+        var sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(js));
+        Assert.False(manager.InstallBundle(Convert.ToBase64String(js), new string('0', 64), "1.2.0"));
+        Assert.False(manager.InstallBundle("%%not base64%%", sha, "1.2.0"));
+        Assert.False(manager.ActiveIsUnconfirmed());
+        Assert.True(manager.InstallBundle(Convert.ToBase64String(js), sha.ToLowerInvariant(), "1.2.0"));
+        Assert.Equal("ota", File.ReadAllText(Path.Combine(manager.ActiveAssetsDir(), "dist", "player.js")));
+    }
+
+    [Fact]
     public void ThreeUnconfirmedLaunchesRollBackToTheFactoryBundle()
     {
         Launch().InstallBundle(Encoding.UTF8.GetBytes("bad"), "1.1.0");
