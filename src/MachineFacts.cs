@@ -1,5 +1,7 @@
 using System.Diagnostics.Eventing.Reader;
+using System.Management;
 using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
 using Microsoft.Win32;
 
 namespace Solmerex.Player;
@@ -56,6 +58,86 @@ internal static class MachineFacts
             return lines;
         }
         catch { return null; }
+    }
+
+    /// <summary>The page's getIdentity: serial number and model from the firmware's system record,
+    /// the Windows product, version and build, and the player's own facts.</summary>
+    internal static JsonObject Identity(string playerAppVersion, string? webViewVersion)
+    {
+        var build = WindowsNt("CurrentBuildNumber");
+        var revision = WindowsNt("UBR");
+        return new JsonObject
+        {
+            ["dsn"] = Wmi("SELECT IdentifyingNumber FROM Win32_ComputerSystemProduct", "IdentifyingNumber").FirstOrDefault(),
+            ["model"] = Wmi("SELECT Name FROM Win32_ComputerSystemProduct", "Name").FirstOrDefault(),
+            ["osName"] = WindowsNt("ProductName"),
+            ["osVersion"] = OperatingSystem.IsWindows() ? Environment.OSVersion.Version.ToString() : null,
+            ["buildNumber"] = build == null ? null : revision == null ? build : build + "." + revision,
+            ["playerAppVersion"] = playerAppVersion,
+            ["uptimeSec"] = IdentityFacts.OsUptimeSec(Environment.TickCount64),
+            ["rebootCount"] = RebootCount(),
+            ["webViewVersion"] = webViewVersion,
+        };
+    }
+
+    /// <summary>The page's getResources: the state root's drive, the machine's memory and the display
+    /// adapter (a real one before a software fallback).</summary>
+    internal static JsonObject Resources(string stateRoot)
+    {
+        const long Mb = 1024 * 1024;
+        long? storageTotal = null, storageFree = null;
+        try
+        {
+            var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(stateRoot))!);
+            storageTotal = drive.TotalSize / Mb;
+            storageFree = drive.AvailableFreeSpace / Mb;
+        }
+        catch
+        {
+        }
+        var (total, available) = Memory();
+        return new JsonObject
+        {
+            ["storageTotalMb"] = storageTotal,
+            ["storageFreeMb"] = storageFree,
+            ["ramTotalMb"] = total / Mb,
+            ["ramFreeMb"] = available / Mb,
+            ["gpu"] = GpuFacts.Pick(Wmi("SELECT Name FROM Win32_VideoController", "Name")),
+        };
+    }
+
+    /// <summary>A value under HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion.</summary>
+    private static string? WindowsNt(string name)
+    {
+        if (!OperatingSystem.IsWindows()) return null;
+        try
+        {
+            using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+            return key?.GetValue(name)?.ToString();
+        }
+        catch { return null; }
+    }
+
+    /// <summary>One property of every instance a WMI query returns, blanks left out.</summary>
+    private static List<string> Wmi(string query, string property)
+    {
+        var values = new List<string>();
+        if (!OperatingSystem.IsWindows()) return values;
+        try
+        {
+            using var searcher = new ManagementObjectSearcher(query);
+            foreach (var item in searcher.Get())
+            {
+                using (item)
+                {
+                    if (item[property]?.ToString()?.Trim() is { Length: > 0 } value) values.Add(value);
+                }
+            }
+        }
+        catch
+        {
+        }
+        return values;
     }
 
     [StructLayout(LayoutKind.Sequential)]
