@@ -191,6 +191,7 @@ internal sealed partial class SolmerexBridge
     private static double Number(JsonArray args, int index) =>
         Arg(args, index) is JsonValue v && v.TryGetValue(out double d) ? d : 0;
 
+    /// <summary>JavaScript truthiness for the shim's flags, some of which it passes unconverted (1/0).</summary>
     private static bool Flag(JsonArray args, int index) =>
-        Arg(args, index) is JsonValue v && v.TryGetValue(out bool b) && b;
+        Arg(args, index) is JsonValue v && (v.TryGetValue(out bool b) ? b : v.TryGetValue(out double d) && d != 0);
 }
