@@ -15,5 +15,9 @@ internal static class TestSetup
     {
         Directory.CreateDirectory(StateRoot);
         Environment.SetEnvironmentVariable(PlayerPaths.StateRootVariable, StateRoot);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(StateRoot, recursive: true); } catch { }
+        };
     }
 }
