@@ -60,6 +60,12 @@ internal static class MachineFacts
         catch { return null; }
     }
 
+    /// <summary>Serial number and model from the firmware's system record. They cannot change while
+    /// the player runs, and the page asks for its identity every few seconds, so WMI is asked once.</summary>
+    private static readonly Lazy<(string? Serial, string? Model)> Firmware = new(() => (
+        Wmi("SELECT IdentifyingNumber FROM Win32_ComputerSystemProduct", "IdentifyingNumber").FirstOrDefault(),
+        Wmi("SELECT Name FROM Win32_ComputerSystemProduct", "Name").FirstOrDefault()));
+
     /// <summary>The page's getIdentity: serial number and model from the firmware's system record,
     /// the Windows product, version and build, and the player's own facts.</summary>
     internal static JsonObject Identity(string playerAppVersion, string? webViewVersion)
@@ -68,8 +74,8 @@ internal static class MachineFacts
         var revision = WindowsNt("UBR");
         return new JsonObject
         {
-            ["dsn"] = Wmi("SELECT IdentifyingNumber FROM Win32_ComputerSystemProduct", "IdentifyingNumber").FirstOrDefault(),
-            ["model"] = Wmi("SELECT Name FROM Win32_ComputerSystemProduct", "Name").FirstOrDefault(),
+            ["dsn"] = Firmware.Value.Serial,
+            ["model"] = Firmware.Value.Model,
             ["osName"] = WindowsNt("ProductName"),
             ["osVersion"] = OperatingSystem.IsWindows() ? Environment.OSVersion.Version.ToString() : null,
             ["buildNumber"] = build == null ? null : revision == null ? build : build + "." + revision,
