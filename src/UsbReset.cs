@@ -49,6 +49,7 @@ internal static partial class UsbReset
                 WebViewQuarantine.MarkForQuarantine();
                 Directory.CreateDirectory(PlayerPaths.CrashStateDir);
                 if (!string.IsNullOrWhiteSpace(prePair)) File.WriteAllText(PrePairFile, prePair.Trim());
+                else File.Delete(PrePairFile);
                 File.AppendAllLines(AppliedFile, new[] { hash });
                 OutageJournal.Append("usb", "reset", new JsonObject { ["prePair"] = !string.IsNullOrWhiteSpace(prePair) });
                 applied = true;

@@ -22,20 +22,33 @@ internal static class WebViewQuarantine
         }
     }
 
-    /// <summary>True when a marked profile was wiped; a profile that could not be deleted keeps its
-    /// marker for the next start.</summary>
+    /// <summary>True when a marked profile was wiped. The player this start replaces may still be
+    /// letting go of the profile, so the delete is retried for a while; a profile that still cannot
+    /// be deleted keeps its marker for the next start.</summary>
     internal static bool ConsumeAndApply()
     {
         try
         {
             if (!File.Exists(Marker)) return false;
-            if (Directory.Exists(ProfileDir)) Directory.Delete(ProfileDir, recursive: true);
-            File.Delete(Marker);
-            return true;
         }
         catch
         {
             return false;
+        }
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (true)
+        {
+            try
+            {
+                if (Directory.Exists(ProfileDir)) Directory.Delete(ProfileDir, recursive: true);
+                File.Delete(Marker);
+                return true;
+            }
+            catch
+            {
+                if (DateTime.UtcNow >= deadline) return false;
+                Thread.Sleep(500);
+            }
         }
     }
 }

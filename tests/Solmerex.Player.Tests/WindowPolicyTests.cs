@@ -127,5 +127,12 @@ public class WindowPolicyTests
         Assert.False(UsbReset.ScanAndApply(new[] { drive }));
         Assert.Equal("new-token", CrashReporter.ReadCachedToken());
         CrashReporter.CacheDeviceToken(null);
+        var second = Path.Combine(TestSetup.StateRoot, "usb-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(second);
+        File.WriteAllText(Path.Combine(drive, UsbReset.RequestFileName), "{\"prePair\":\"OLD-CODE\"}");
+        File.WriteAllText(Path.Combine(second, UsbReset.RequestFileName), "{}");
+        Assert.True(UsbReset.ScanAndApply(new[] { drive, second }));
+        WebViewQuarantine.ConsumeAndApply();
+        Assert.Null(UsbReset.ConsumePrePair());
     }
 }
