@@ -30,13 +30,11 @@ public partial class App : Application
             return;
         }
         OutageJournalSources.Start(MachineFacts.RebootCount,
-            () => new WindowsBundleManager().ActiveCoreVersion() ?? ShellVersion);
+            () => new WindowsBundleManager().ActiveCoreVersion() ?? Solmerex.Player.MainWindow.ShellVersion());
         OutageJournal.App("start");
         MainWindow = new MainWindow();
         MainWindow.Show();
     }
-
-    internal static string ShellVersion => typeof(App).Assembly.GetName().Version?.ToString() ?? "0.1.0";
 
     /// <summary>Starts a fresh player and shuts this one down. Callable from any thread.</summary>
     public static void Relaunch()

@@ -481,7 +481,7 @@ public partial class MainWindow : Window
         return Dispatcher.InvokeAsync<Task>(ReplaceBootScriptAsync).Task.Unwrap();
     }
 
-    private static string ShellVersion()
+    internal static string ShellVersion()
     {
         // An assembly with no version reports "0.1.0".
         return typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? "0.1.0";

@@ -23,7 +23,7 @@ internal sealed partial class SolmerexBridge
         switch (method)
         {
             case "getIdentity":
-                return await Task.Run(() => MachineFacts.Identity(_bundles.ActiveCoreVersion() ?? App.ShellVersion, WebView2Version()));
+                return await Task.Run(() => MachineFacts.Identity(_bundles.ActiveCoreVersion() ?? MainWindow.ShellVersion(), WebView2Version()));
             case "getResources": return await Task.Run(() => MachineFacts.Resources(PlayerPaths.StateRoot));
             case "getConnection": return await Task.Run(() => NetworkFacts.Snapshot(NetworkFacts.TryValidated()));
             case "getDisplay": return Display();
