@@ -248,7 +248,12 @@ public static class ExeUpdateRelaunchGuard
     {
         foreach (string name in InstallerProcessNames)
         {
-            try { if (System.Diagnostics.Process.GetProcessesByName(name).Length > 0) return true; }
+            try
+            {
+                var found = System.Diagnostics.Process.GetProcessesByName(name);
+                foreach (var p in found) p.Dispose();
+                if (found.Length > 0) return true;
+            }
             catch { return true; } // Can't look → assume busy, never relaunch blind.
         }
         return false;

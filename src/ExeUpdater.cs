@@ -364,8 +364,10 @@ internal static class ExeUpdater
         var have = onDiskVersion?.Trim().TrimStart('v', 'V');
         if (string.IsNullOrWhiteSpace(have)) return false;
 
-        // Staged 10.1.1.0 vs disk product 10.1.1 (Version.TryParse normalises 3- and 4-part forms).
-        if (Version.TryParse(want, out var w) && Version.TryParse(have, out var h)) return h >= w;
+        // Staged 10.1.1.0 vs disk product 10.1.1: Version.TryParse leaves a missing part at -1, so
+        // missing build and revision parts count as 0 and the two compare equal.
+        static Version Normalize(Version v) => new(v.Major, v.Minor, v.Build < 0 ? 0 : v.Build, v.Revision < 0 ? 0 : v.Revision);
+        if (Version.TryParse(want, out var w) && Version.TryParse(have, out var h)) return Normalize(h) >= Normalize(w);
         return string.Equals(want, have, StringComparison.OrdinalIgnoreCase);
     }
 

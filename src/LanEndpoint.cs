@@ -18,10 +18,10 @@ namespace Solmerex.Player;
 /// </para>
 /// <para>
 /// Authentication is a shared secret: every request carries <c>x-solmerex-signature</c>
-/// = HMACSHA256(secret, raw body), and an optional <c>x-solmerex-nonce</c> that must
-/// not repeat. This is NOT TLS — the body still travels in the clear and the nonce
-/// cache is process-lifetime — but a captured body cannot be forged without the
-/// secret.
+/// = HMACSHA256(secret, raw body), and an optional nonce that must not repeat: the
+/// body's signed <c>nonce</c> field, else an <c>x-solmerex-nonce</c> header. This is
+/// NOT TLS — the body still travels in the clear and the nonce cache is
+/// process-lifetime — but a captured body cannot be forged without the secret.
 /// </para>
 /// </summary>
 public sealed class LanEndpoint

@@ -137,19 +137,20 @@ public static class LanTriggerPolicy
     }
 
     /// <summary>
-    /// The nonce a body is known by: the explicit header wins, else the body's own
-    /// <c>nonce</c> field. Null when the caller supplied neither.
+    /// The nonce a body is known by: the body's own <c>nonce</c> field wins, since
+    /// the signature covers it, else the header, which the signature does not cover.
+    /// Null when the caller supplied neither.
     /// </summary>
     public static string? NonceOf(string? headerValue, JsonNode? body)
     {
         string h = (headerValue ?? "").Trim();
-        if (h.Length > 0) return h;
         try
         {
             string? n = body?["nonce"]?.GetValue<string>()?.Trim();
-            return string.IsNullOrEmpty(n) ? null : n;
+            if (!string.IsNullOrEmpty(n)) return n;
         }
-        catch { return null; }
+        catch { }
+        return h.Length > 0 ? h : null;
     }
 
     /// <summary>What happened to a request.</summary>

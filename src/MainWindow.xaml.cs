@@ -837,10 +837,13 @@ public partial class MainWindow : Window
       try {
         var TOKEN_KEY = 'solmerex.player.token';
         var ls = window.localStorage;
-        var origSet = ls.setItem.bind(ls);
-        var origRemove = ls.removeItem.bind(ls);
-        ls.setItem = function(key, value){ origSet(key, value); if (key === TOKEN_KEY) cacheToken(value); };
-        ls.removeItem = function(key){ origRemove(key); if (key === TOKEN_KEY) cacheToken(''); };
+        // Assigning on the storage instance would store an item named setItem, so the
+        // methods are hooked on Storage.prototype for this localStorage alone.
+        var proto = Object.getPrototypeOf(ls);
+        var origSet = proto.setItem;
+        var origRemove = proto.removeItem;
+        proto.setItem = function(key, value){ origSet.call(this, key, value); if (this === ls && key === TOKEN_KEY) cacheToken(value); };
+        proto.removeItem = function(key){ origRemove.call(this, key); if (this === ls && key === TOKEN_KEY) cacheToken(''); };
       } catch(_) { /* localStorage unavailable — the NavigationCompleted mirror still runs */ }
       // The web core's SolmerexNative.get… methods are sync-looking but
       // tolerate Promises (the heartbeat awaits them). For pure sync sites

@@ -79,7 +79,9 @@ public static class OutageJournal
         }
         catch
         {
-            return new List<string>();
+            // An unreadable journal is not an empty one: rethrown so the callers' own catch skips
+            // the rewrite that would replace every pending line.
+            throw;
         }
     }
 

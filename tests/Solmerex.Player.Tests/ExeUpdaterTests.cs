@@ -83,6 +83,7 @@ public class ExeUpdaterTests : IDisposable
         var versions = new Queue<string>(new[] { "1.0.0", "2.0.0.0" });
         ExeUpdater.ResolveAppliedMarker(() => versions.Dequeue(), null, _ => { });
         Assert.Null(ExeUpdater.ReadPending());
+        Assert.True(ExeUpdater.VersionApplied("2.0.0.0", "2.0.0"));
     }
 
     [Fact]

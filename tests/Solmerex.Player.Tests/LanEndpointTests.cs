@@ -53,6 +53,8 @@ public class LanEndpointTests
             Assert.Equal(HttpStatusCode.Unauthorized, await Post(port, "/trigger", "{}", signature: new string('0', 64)));
             Assert.Equal(HttpStatusCode.OK, await Post(port, "/trigger", "{}", nonce: "n-1"));
             Assert.Equal(HttpStatusCode.Conflict, await Post(port, "/trigger", "{}", nonce: "n-1"));
+            Assert.Equal(HttpStatusCode.OK, await Post(port, "/trigger", "{\"nonce\":\"b-1\"}", nonce: "h-1"));
+            Assert.Equal(HttpStatusCode.Conflict, await Post(port, "/trigger", "{\"nonce\":\"b-1\"}", nonce: "h-2"));
             long old = DateTimeOffset.UtcNow.AddMinutes(-30).ToUnixTimeMilliseconds();
             Assert.Equal(HttpStatusCode.BadRequest, await Post(port, "/trigger", $"{{\"at\":{old}}}"));
             Assert.Equal(HttpStatusCode.BadRequest, await Post(port, "/trigger", "{\"kind\":\"recover\"}"));
