@@ -31,7 +31,7 @@ public partial class MainWindow : Window
     // Per-process capability token. The boot script hands it to the page and
     // the bridge drops messages that don't carry it.
     private readonly string _bridgeToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-    // OBSERVABILITY F2 — id of the CURRENTLY registered boot script. Remembered
+    // Id of the CURRENTLY registered boot script. Remembered
     // so a bundle promote can swap the shim before a later guest navigation.
     private string? _bootScriptId;
     // The content folder the virtual host is ALREADY mapped to. See
@@ -976,11 +976,11 @@ public partial class MainWindow : Window
         refreshConnection: function(){ return refreshConnection(); },
         getDisplay:        function(){ return cache.display; },
         getPendingUpdates: function(){ return cache.pendingUpdates; },
-        // LAN mesh gossip (audit #87): sync cached snapshot (heartbeat reads it
+        // LAN mesh gossip: sync cached snapshot (heartbeat reads it
         // synchronously). Peers discovered over UDP multicast; multicast-blocked
         // venues report multicastAvailable:false.
         getNeighbors:      function(){ return cache.neighbors; },
-        // LAYER-2 full-screen-capture (audit #71): sync cached snapshot (the
+        // Full-screen capture: sync cached snapshot (the
         // async postMessage bridge can't return synchronously — same pattern
         // as getDisplay). requestFullScreenCapture arms the whole-desktop grab
         // (no consent dialog on Windows) and optimistically flips the cached
@@ -1060,7 +1060,7 @@ public partial class MainWindow : Window
           return call('lanEndpointStop').then(function(ok){ return !!ok; }).catch(function(){ return false; });
         },
         markBootHealthy:   function(){ call('markBootHealthy').catch(function(){}); },
-        // JS-render heartbeat (audit #3 parity): the web core's render-liveness
+        // JS-render heartbeat: the web core's render-liveness
         // RAF loop calls this every ~15s WHILE IT ACTUALLY PAINTS. The native
         // shell stamps kiosk-rendered so the external watchdog can tell
         // "renderer process died" (ProcessFailed) from "renderer alive but
@@ -1089,7 +1089,7 @@ public partial class MainWindow : Window
         // bridge-contract test can pin it; the real driver is the
         // localStorage hook above (storage.ts never calls this directly).
         cacheToken:        function(v){ return cacheToken(v); },
-        // Shell self-update (audit #72): apk-update.ts calls installApk for a
+        // Shell self-update: apk-update.ts calls installApk for a
         // strictly-newer well-formed version. On Windows this STAGES a
         // SHA-256-verified installer (.msi/.exe); the swap happens on the next
         // process launch (crash recovery / nightly reboot). Resolves true once
