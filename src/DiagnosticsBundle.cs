@@ -59,7 +59,7 @@ public static class DiagnosticsBundle
                 events.Add(new JsonObject
                 {
                     ["at"] = e.At, ["level"] = e.Level, ["id"] = e.Id,
-                    ["source"] = Truncate(e.Source, MaxJournalLines),
+                    ["source"] = Truncate(e.Source, 120),
                     ["msg"] = Truncate(e.Message, 1200),
                 });
             }
@@ -270,7 +270,7 @@ public static class DiagnosticsBundle
                         var doc = JsonNode.Parse(File.ReadAllText(file));
                         rows.Add(new JsonObject
                         {
-                            ["reason"] = Truncate(doc?["reason"]?.GetValue<string>(), MaxEventLines),
+                            ["reason"] = Truncate(doc?["reason"]?.GetValue<string>(), 200),
                             ["at"] = Truncate(doc?["payload"]?["capturedAt"]?.GetValue<string>(), 40),
                             ["playerVersion"] = Truncate(doc?["playerVersion"]?.GetValue<string>(), 40),
                         });
@@ -507,7 +507,7 @@ public static class DiagnosticsBundle
         var optional = new[]
         {
             ("journal.recent", (Func<JsonArray?>)JournalRecent),
-            ("eventLog", (Func<JsonArray?>)(() => root["eventLog"] as JsonArray)),
+            ("eventLog", () => root["eventLog"] as JsonArray),
             ("threads.threads", () => (root["threads"] as JsonObject)?["threads"] as JsonArray),
             ("exitReasons.crashRows", () => (root["exitReasons"] as JsonObject)?["crashRows"] as JsonArray),
         };
