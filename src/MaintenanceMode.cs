@@ -21,7 +21,7 @@ public static partial class MaintenanceMode
     /// Safety cap. The effective expiry is never more than this long after the issue time written
     /// in the file. This guards against a manual edit of the file or a bad value from the caller.
     /// </summary>
-    public static readonly TimeSpan Cap = TimeSpan.FromMinutes(240);
+    public static readonly TimeSpan Cap = TimeSpan.FromMinutes(MaxMinutes);
 
     /// <summary>
     /// 1s rate limit on <see cref="IsActive"/>'s file read. Only the resolved expiry is cached.
