@@ -271,11 +271,8 @@ internal static class ExeUpdater
             }
 
             // The installer must pass the signature policy against the running shell.
-            var install = verifySignature ?? AuthenticodeVerifier.VerifyFile;
-            var signatureDecision = ExeSignaturePolicy.ShouldLaunch(
-                install(CurrentShellPath()!),
-                install(pending.Path));
-            if (!signatureDecision)
+            var verify = verifySignature ?? AuthenticodeVerifier.VerifyFile;
+            if (!ExeSignaturePolicy.ShouldLaunch(verify(CurrentShellPath()!), verify(pending.Path)))
             {
                 DiscardPending(pending);
                 ExeUpdateProbation.ReportStagedFailure(pending.Version, "authenticode-refused");
