@@ -234,8 +234,8 @@ public sealed class WindowsBundleManager
     private string ResolveAssetsDir(out string? servedSlot)
     {
         var st = ReadState();
-        string? sd = st.Active == "A" ? _slotA : st.Active == "B" ? _slotB : null;
-        if (sd != null)
+        string? slotDir = st.Active == "A" ? _slotA : st.Active == "B" ? _slotB : null;
+        if (slotDir != null)
         {
             // A factory build newer than the slot's bundle wins, and servedSlot stays null, so
             // MarkBootHealthy cannot confirm the older slot.
@@ -247,10 +247,10 @@ public sealed class WindowsBundleManager
             try
             {
                 // A slot without index.html counts as unusable and the factory assets are served.
-                if (File.Exists(Path.Combine(sd, "index.html")))
+                if (File.Exists(Path.Combine(slotDir, "index.html")))
                 {
                     servedSlot = st.Active;
-                    return sd;
+                    return slotDir;
                 }
             }
             catch { }
@@ -290,8 +290,7 @@ public sealed class WindowsBundleManager
         WriteState(st);
         try
         {
-            const string source = "bundle-rollback";
-            CrashReporter.Report(source,
+            CrashReporter.Report("bundle-rollback",
                 new Exception($"A/B bundle rolled back to {st.Active ?? "factory"} after {MaxFailedBoots} unconfirmed boots"));
         }
         catch { }
