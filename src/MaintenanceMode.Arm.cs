@@ -4,7 +4,7 @@ public static partial class MaintenanceMode
 {
     /// <summary>
     /// The page's setMaintenanceUntil: 0, or an expiry already past, resumes now; a value that is
-    /// no instant is refused; otherwise the window is written, at most <see cref="MaxMinutes"/>
+    /// no instant is refused; otherwise the window is written, at most <see cref="Cap"/>
     /// from now, together with its issue time.
     /// </summary>
     internal static bool TryArm(double epochMs, DateTimeOffset now, string file)
@@ -14,7 +14,7 @@ public static partial class MaintenanceMode
         if (expiry <= now) return Clear(file);
         try
         {
-            var cap = now + TimeSpan.FromMinutes(MaxMinutes);
+            var cap = now + Cap;
             if (expiry > cap) expiry = cap;
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             AtomicFile.WriteAllText(file, $"{expiry.ToUnixTimeMilliseconds()} {now.ToUnixTimeMilliseconds()}");
